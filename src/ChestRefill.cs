@@ -83,9 +83,13 @@ namespace SyvoTra
         private static string Configured(Turret turret)
         {
             string name = (Plugin.UnlimitedAmmoType.Value ?? "").Trim();
-            if (name.Length == 0 || turret.m_allowedAmmo.Any(a => a != null && a.name == name))
+            if (name.Length == 0)
             {
-                return name.Length == 0 ? null : name;
+                return null;
+            }
+            if (turret.m_allowedAmmo.Any(a => a != null && a.name == name))
+            {
+                return name;
             }
             if (loggedName != name)
             {

@@ -323,11 +323,11 @@ public class Projectile : MonoBehaviour
         transform.position = to;
         while (!gameObject.destroyed)
         {
-            Collider hit = FindObjectsOfType<Collider>().Where(c => c.enabled && !m_passed.Contains(c) && c.Cross(from, to) >= 0f)
-                .OrderBy(c => c.Cross(from, to)).FirstOrDefault();
-            if (hit == null) break;
-            m_passed.Add(hit);
-            OnHit(hit, from + (to - from) * hit.Cross(from, to), false, Vector3.up);
+            var hit = FindObjectsOfType<Collider>().Where(c => c.enabled && !m_passed.Contains(c))
+                .Select(c => (collider: c, at: c.Cross(from, to))).Where(h => h.at >= 0f).OrderBy(h => h.at).FirstOrDefault();
+            if (hit.collider == null) break;
+            m_passed.Add(hit.collider);
+            OnHit(hit.collider, from + (to - from) * hit.at, false, Vector3.up);
         }
         m_ttl -= Time.deltaTime;
         if (m_ttl <= 0f && !gameObject.destroyed) Destroy(gameObject);
