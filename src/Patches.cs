@@ -352,7 +352,9 @@ namespace SyvoTra
         {
             // The arguments are matched by type rather than by position, so the parameter order
             // does not matter.
-            if (!Plugin.UllrTrophy.Value || __args == null)
+            // A turret that is not the ballista is never made hostiles-only, so it keeps its
+            // vanilla UseItem.
+            if (!Plugin.UllrTrophy.Value || __args == null || !IsBallista(__instance))
             {
                 return true;
             }
@@ -421,7 +423,8 @@ namespace SyvoTra
 
         private static void AddHoverText(Turret __instance, ref string __result)
         {
-            if (__result == null)
+            // Only the ballista can be hostiles-only, so other turrets get no line.
+            if (__result == null || !IsBallista(__instance))
             {
                 return;
             }
