@@ -44,7 +44,7 @@ namespace SyvoTra
             ZNetView netView = turret.GetComponent<ZNetView>();
             // A missing "SB_Ullr" key reads as false, so a ballista is unblessed until the trophy
             // is used on it.
-            return netView != null && netView.IsValid() && netView.GetZDO().GetBool("SB_Ullr", false);
+            return netView != null && netView.IsValid() && netView.GetZDO().GetBool(Plugin.FlagKey, false);
         }
 
         /// <summary>This ballista may only shoot at the hostile - switched on for all, or blessed with Ullr's Trophy.</summary>
@@ -372,7 +372,7 @@ namespace SyvoTra
                 }
             }
             // Any item other than this trophy goes on to the vanilla UseItem.
-            if (item == null || item.m_dropPrefab == null || item.m_dropPrefab.name != "TrophyUllr_SB")
+            if (item == null || item.m_dropPrefab == null || item.m_dropPrefab.name != Plugin.TrophyId)
             {
                 return true;
             }
@@ -385,13 +385,13 @@ namespace SyvoTra
                 return false;
             }
             // The current bit is read first; each use flips it.
-            bool blessed = !netView.GetZDO().GetBool("SB_Ullr", false);
+            bool blessed = !netView.GetZDO().GetBool(Plugin.FlagKey, false);
             if (!netView.IsOwner())
             {
                 // Ownership is taken so that this client's Set is the authoritative value.
                 netView.ClaimOwnership();
             }
-            netView.GetZDO().Set("SB_Ullr", blessed);
+            netView.GetZDO().Set(Plugin.FlagKey, blessed);
             if (user != null)
             {
                 user.Message(MessageHud.MessageType.Center,
