@@ -383,8 +383,8 @@ namespace SyvoTra
                 foreach (var other in filters)
                 {
                     if (other == filter) continue;
-                    var other_renderer = other.GetComponent<Renderer>();
-                    if (other_renderer != null) other_renderer.enabled = false;
+                    var otherRenderer = other.GetComponent<Renderer>();
+                    if (otherRenderer != null) otherRenderer.enabled = false;
                 }
                 // LOD groups are turned off so they cannot switch between renderers by distance
                 // and bring back the hidden parts.
